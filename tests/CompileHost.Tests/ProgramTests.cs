@@ -17,7 +17,6 @@ namespace CompileHost.Tests
         string Write(string name, string text)
         {
             string path = Path.Combine(dir, name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
         }
