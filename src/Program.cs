@@ -208,13 +208,13 @@ namespace CompileHost
             errorMsg.AppendFormat("\"{0}\" ", msg);
             if (diagnostic != null && diagnostic.Location != null)
             {
-                FileLinePositionSpan l_sSpan = diagnostic.Location.GetLineSpan();
+                FileLinePositionSpan lineSpan = diagnostic.Location.GetLineSpan();
 
-                if (l_sSpan.IsValid)
+                if (lineSpan.IsValid)
                 {
                     // Roslyn lines are zero-based, so one is added; the column is printed
                     // zero-based as Roslyn reports it.
-                    errorMsg.AppendFormat("at line: {0}, column {1}", l_sSpan.StartLinePosition.Line + 1, l_sSpan.StartLinePosition.Character);
+                    errorMsg.AppendFormat("at line: {0}, column {1}", lineSpan.StartLinePosition.Line + 1, lineSpan.StartLinePosition.Character);
                 }
                 else
                 {
